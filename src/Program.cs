@@ -1,0 +1,118 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System;
+
+namespace VELLAVAN.CyberServices.Update.Patch
+{
+    class Program
+    {
+        private static string sourcePath;
+
+        static void Main( string[] args )
+        {
+            CheckUpdateFlag();
+        }
+
+        private static void CheckUpdateFlag()
+        {
+            var paths = Environment.GetCommandLineArgs();
+
+            for( int i = 0; i < paths.Length; i++ )
+            {
+                // Every "-source" followed by a value triggers a full copy pass; a "-source" that
+                // ends the argument list is ignored.
+                if( paths[i] == "-source" && i + 1 < paths.Length )
+                {
+                    sourcePath = paths[i + 1];
+                    UpdateSelf();
+                }
+            }
+        }
+
+        private static void UpdateSelf()
+        {
+            List<FileInfo> myFileList = ScanDirectory( new DirectoryInfo( AppDomain.CurrentDomain.BaseDirectory ) );
+
+            foreach( FileInfo fileInfo in myFileList )
+            {
+                // A file that fails to copy is skipped silently, and the remaining files are still
+                // copied before the main application is started.
+                try
+                {
+                    Console.WriteLine( string.Format( "Copying... {0}", fileInfo.Name ) );
+                    // Replace removes every occurrence of the base path, not only the leading one.
+                    string destinationPath = fileInfo.FullName.Replace( AppDomain.CurrentDomain.BaseDirectory, "" );
+
+                    // The running executable is not copied with CopyTo; it goes through a separate
+                    // hidden, elevated xcopy process that is started and not awaited, so the copy
+                    // may still be in progress when the loop goes on.
+                    if( fileInfo.Name == "VELLAVAN.CyberServices.Update.Patch.exe" )
+                    {
+                        ProcessStartInfo info = new ProcessStartInfo()
+                        {
+                            WindowStyle = ProcessWindowStyle.Hidden,
+                            WorkingDirectory = @"C:\Windows\System32",
+                            Arguments = string.Format( "{0} \"{1}\" \"{2}\"", "/y", fileInfo.FullName, sourcePath ),
+                            FileName = "xcopy.exe",
+                            Verb = "runas"
+                        };
+                        Process.Start( info );
+                        continue;
+                    }
+
+                    // BaseDirectory ends with a separator, so destinationPath is relative (e.g.
+                    // "sub\a.dll") and Path.Combine appends it to the target; if the prefix were
+                    // not stripped, Combine would return the absolute source path unchanged.
+                    fileInfo.CopyTo( Path.Combine( sourcePath, destinationPath ), true );
+                }
+                catch( Exception )
+                {
+                }
+            }
+
+            RunUpdateApplication( sourcePath );
+        }
+
+        private static void RunUpdateApplication( string updatePath )
+        {
+            try
+            {
+                // The executable is resolved relative to the target folder given with "-source".
+                ProcessStartInfo info = new ProcessStartInfo( "VELLAVAN.CyberServices.Update.App.exe" )
+                {
+                    WorkingDirectory = updatePath,
+                    Arguments = "-autorun -autoupdate",
+                    FileName = "VELLAVAN.CyberServices.Update.App.exe",
+                    Verb = "runas",
+                };
+                Process.Start( info );
+            }
+            catch( Exception )
+            {
+            }
+        }
+
+        private static List<FileInfo> ScanDirectory( DirectoryInfo directoryInfo )
+        {
+            List<FileInfo> fileList = new List<FileInfo>();
+            fileList.AddRange( ScanFile( directoryInfo ) );
+            foreach( var dir in directoryInfo.GetDirectories() )
+            {
+                fileList.AddRange( ScanDirectory( dir ) );
+            }
+
+            return fileList;
+        }
+
+        private static List<FileInfo> ScanFile( DirectoryInfo directoryInfo )
+        {
+            List<FileInfo> fileInfos = new List<FileInfo>();
+            foreach( var file in directoryInfo.GetFiles() )
+            {
+                fileInfos.Add( file );
+            }
+            return fileInfos;
+        }
+    }
+}
