@@ -36,7 +36,7 @@ namespace VELLAVAN.CyberServices.Update.Patch
 
             foreach( FileInfo fileInfo in myFileList )
             {
-                // A file that fails to copy is skipped silently, and the remaining files are still
+                // A file that fails to copy is reported and skipped, and the remaining files are still
                 // copied before the main application is started.
                 try
                 {
@@ -64,10 +64,13 @@ namespace VELLAVAN.CyberServices.Update.Patch
                     // BaseDirectory ends with a separator, so destinationPath is relative (e.g.
                     // "sub\a.dll") and Path.Combine appends it to the target; if the prefix were
                     // not stripped, Combine would return the absolute source path unchanged.
+                    Directory.CreateDirectory( Path.GetDirectoryName( Path.Combine( sourcePath, destinationPath ) ) );
                     fileInfo.CopyTo( Path.Combine( sourcePath, destinationPath ), true );
                 }
-                catch( Exception )
+                catch( Exception exception )
                 {
+                    Console.Error.WriteLine( string.Format( "Failed to copy {0}: {1}", fileInfo.Name, exception.Message ) );
+                    Environment.ExitCode = 1;
                 }
             }
 

@@ -15,10 +15,9 @@ namespace VELLAVAN.CyberServices.Update.Patch.Tests
         public void CopiesEveryFileIntoTheTargetAndOverwrites()
         {
             string applicationFolder = MakeFolder();
-            Directory.CreateDirectory( Path.Combine( applicationFolder, "sub" ) );
             File.WriteAllText( Path.Combine( applicationFolder, "a.txt" ), "old" );
 
-            string output = RunPatch( "-source", applicationFolder );
+            string output = RunPatch( 0, "-source", applicationFolder );
 
             Assert.Contains( "Copying... b.txt", output );
             Assert.Equal( "new", File.ReadAllText( Path.Combine( applicationFolder, "a.txt" ) ) );
@@ -30,7 +29,7 @@ namespace VELLAVAN.CyberServices.Update.Patch.Tests
         {
             string applicationFolder = MakeFolder();
 
-            RunPatch( "-source", applicationFolder );
+            RunPatch( 0, "-source", applicationFolder );
 
             Assert.Equal( File.ReadAllBytes( Path.Combine( buildFolder, patchName ) ), File.ReadAllBytes( Path.Combine( applicationFolder, patchName ) ) );
         }
@@ -40,7 +39,7 @@ namespace VELLAVAN.CyberServices.Update.Patch.Tests
         {
             string applicationFolder = MakeFolder();
 
-            string output = RunPatch( "-source", applicationFolder );
+            string output = RunPatch( 0, "-source", applicationFolder );
 
             Assert.Contains( "VELLAVAN.CyberServices.Update.App.exe -autorun -autoupdate in " + applicationFolder, output );
         }
@@ -51,11 +50,12 @@ namespace VELLAVAN.CyberServices.Update.Patch.Tests
             string firstFolder = MakeFolder();
             string secondFolder = MakeFolder();
             Directory.CreateDirectory( Path.Combine( secondFolder, "sub" ) );
+            File.WriteAllText( Path.Combine( firstFolder, "sub" ), "not a folder" );
 
-            string output = RunPatch( "-source", firstFolder, "-source", secondFolder, "-source" );
+            string output = RunPatch( 1, "-source", firstFolder, "-source", secondFolder, "-source" );
 
             Assert.True( File.Exists( Path.Combine( firstFolder, "a.txt" ) ) );
-            Assert.False( Directory.Exists( Path.Combine( firstFolder, "sub" ) ) );
+            Assert.Contains( "Failed to copy b.txt", output );
             Assert.True( File.Exists( Path.Combine( secondFolder, "sub", "b.txt" ) ) );
             Assert.Equal( 2, output.Split( "-autorun -autoupdate" ).Length - 1 );
         }
@@ -67,7 +67,7 @@ namespace VELLAVAN.CyberServices.Update.Patch.Tests
             return folder;
         }
 
-        private static string RunPatch( params string[] arguments )
+        private static string RunPatch( int expectedExitCode, params string[] arguments )
         {
             string patchFolder = MakeFolder();
             foreach( string file in Directory.GetFiles( buildFolder ) )
@@ -82,7 +82,8 @@ namespace VELLAVAN.CyberServices.Update.Patch.Tests
             ProcessStartInfo info = new ProcessStartInfo( "mono" )
             {
                 WorkingDirectory = stubsFolder,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             };
             info.ArgumentList.Add( Path.Combine( patchFolder, patchName ) );
             foreach( string argument in arguments )
@@ -91,9 +92,9 @@ namespace VELLAVAN.CyberServices.Update.Patch.Tests
             }
             using( Process process = Process.Start( info ) )
             {
-                string output = process.StandardOutput.ReadToEnd();
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
                 process.WaitForExit();
-                Assert.Equal( 0, process.ExitCode );
+                Assert.Equal( expectedExitCode, process.ExitCode );
                 return output;
             }
         }
