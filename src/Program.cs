@@ -91,8 +91,10 @@ namespace VELLAVAN.CyberServices.Update.Patch
                 };
                 Process.Start( info );
             }
-            catch( Exception )
+            catch( Exception exception )
             {
+                Console.Error.WriteLine( string.Format( "Failed to start VELLAVAN.CyberServices.Update.App.exe: {0}", exception.Message ) );
+                Environment.ExitCode = 1;
             }
         }
 

@@ -42,6 +42,7 @@ namespace VELLAVAN.CyberServices.Update.Patch.Tests
             string output = RunPatch( 0, "-source", applicationFolder );
 
             Assert.Contains( "VELLAVAN.CyberServices.Update.App.exe -autorun -autoupdate in " + applicationFolder, output );
+            Assert.Contains( "Failed to start VELLAVAN.CyberServices.Update.App.exe", RunPatchIn( MakeFolder(), 1, "-source", applicationFolder ) );
         }
 
         [Fact]
@@ -69,6 +70,11 @@ namespace VELLAVAN.CyberServices.Update.Patch.Tests
 
         private static string RunPatch( int expectedExitCode, params string[] arguments )
         {
+            return RunPatchIn( stubsFolder, expectedExitCode, arguments );
+        }
+
+        private static string RunPatchIn( string workingFolder, int expectedExitCode, params string[] arguments )
+        {
             string patchFolder = MakeFolder();
             foreach( string file in Directory.GetFiles( buildFolder ) )
             {
@@ -81,7 +87,7 @@ namespace VELLAVAN.CyberServices.Update.Patch.Tests
 
             ProcessStartInfo info = new ProcessStartInfo( "mono" )
             {
-                WorkingDirectory = stubsFolder,
+                WorkingDirectory = workingFolder,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
