@@ -16,15 +16,15 @@ namespace VELLAVAN.CyberServices.Update.Patch
 
         private static void CheckUpdateFlag()
         {
-            var paths = Environment.GetCommandLineArgs();
+            var arguments = Environment.GetCommandLineArgs();
 
-            for( int i = 0; i < paths.Length; i++ )
+            for( int i = 0; i < arguments.Length; i++ )
             {
                 // Every "-source" followed by a value triggers a full copy pass; a "-source" that
                 // ends the argument list is ignored.
-                if( paths[i] == "-source" && i + 1 < paths.Length )
+                if( arguments[i] == "-source" && i + 1 < arguments.Length )
                 {
-                    sourcePath = paths[i + 1];
+                    sourcePath = arguments[i + 1];
                     UpdateSelf();
                 }
             }
