@@ -42,7 +42,7 @@ namespace VELLAVAN.CyberServices.Update.Patch
                 {
                     Console.WriteLine( string.Format( "Copying... {0}", fileInfo.Name ) );
                     // Replace removes every occurrence of the base path, not only the leading one.
-                    string destinationPath = fileInfo.FullName.Replace( AppDomain.CurrentDomain.BaseDirectory, "" );
+                    string relativePath = fileInfo.FullName.Replace( AppDomain.CurrentDomain.BaseDirectory, "" );
 
                     // The running executable is not copied with CopyTo; it goes through a separate
                     // hidden, elevated xcopy process that is started and not awaited, so the copy
@@ -61,11 +61,11 @@ namespace VELLAVAN.CyberServices.Update.Patch
                         continue;
                     }
 
-                    // BaseDirectory ends with a separator, so destinationPath is relative (e.g.
+                    // BaseDirectory ends with a separator, so relativePath has no leading one (e.g.
                     // "sub\a.dll") and Path.Combine appends it to the target; if the prefix were
                     // not stripped, Combine would return the absolute source path unchanged.
-                    Directory.CreateDirectory( Path.GetDirectoryName( Path.Combine( sourcePath, destinationPath ) ) );
-                    fileInfo.CopyTo( Path.Combine( sourcePath, destinationPath ), true );
+                    Directory.CreateDirectory( Path.GetDirectoryName( Path.Combine( sourcePath, relativePath ) ) );
+                    fileInfo.CopyTo( Path.Combine( sourcePath, relativePath ), true );
                 }
                 catch( Exception exception )
                 {
